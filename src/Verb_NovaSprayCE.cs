@@ -88,7 +88,7 @@ namespace MariponicaCEPatch
             Vector3 diff = cell.ToVector3Shifted() - caster.DrawPos;
             // Example: a cell due north (diff.x 0, diff.z > 0) gives atan2 = π/2, which is 90
             // degrees, and -90 + 90 = 0; a cell due east gives -90.
-            float angle = (-90f + (float)(57.29577951308232) * Mathf.Atan2(diff.z, diff.x)) % 360f;
+            float angle = (-90f + Mathf.Rad2Deg * Mathf.Atan2(diff.z, diff.x)) % 360f;
             float spreadDegrees = 0f;
             float shootHeight = new CollisionVertical(caster).shotHeight;
             // Zero spread and the caster's collision shot height are passed; -1 is passed as the
