@@ -17,7 +17,7 @@ namespace MariponicaCEPatch
     {
         private static IEnumerable<Command> Postfix(IEnumerable<Command> __result, CompFireModes __instance)
         {
-            if ((__instance?.parent?.def?.defName) != "MPGun_Nova")
+            if (__instance?.parent?.def?.defName != "MPGun_Nova")
             {
                 foreach (var g in __result) yield return g;
                 yield break;

@@ -98,11 +98,10 @@ namespace MariponicaCEPatch
             proj.canTargetSelf = false;
             proj.AccuracyFactor = 1f;
             Vector3 sourceLoc = caster.DrawPos;
-            Vector2 vector2_1 = new Vector2(sourceLoc.x, sourceLoc.z);
 
             // The launch origin is the caster's draw position projected onto the x/z plane, and
             // the equipment is passed as the launching weapon.
-            proj.Launch(caster, vector2_1, spreadDegrees, angle, shootHeight, maxRange, (Thing)EquipmentSource, -1f);
+            proj.Launch(caster, new Vector2(sourceLoc.x, sourceLoc.z), spreadDegrees, angle, shootHeight, maxRange, EquipmentSource, -1f);
         }
     }
 }
